@@ -1,0 +1,14 @@
+using ERWebWatcher;
+
+ApplicationConfiguration.Initialize();
+Application.Run(new MainForm());
+
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}

@@ -275,7 +275,7 @@ public sealed class MainForm : Form
         txtSmtp.Text = _settings.SmtpHost;
         // NumericUpDown throws when Value falls outside Minimum..Maximum, so a stored port of 0 or
         // 70000 is clamped instead.
-        numPort.Value = Math.Clamp(_settings.SmtpPort, 1, 65535);
+        numPort.Value = Math.Min(Math.Max(_settings.SmtpPort, 1), 65535);
         txtSmtpUser.Text = _settings.SmtpUser;
         txtSmtpPass.Text = _settings.SmtpPassword;
         chkSsl.Checked = _settings.SmtpEnableSsl;

@@ -53,18 +53,21 @@ public sealed class AppSettings
         try
         {
             if (!File.Exists(SettingsPath)) return new AppSettings();
-            var settings = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new AppSettings();
-            settings.MigrateLegacySettings();
+            var json = File.ReadAllText(SettingsPath);
+            var settings = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
+            using var doc = JsonDocument.Parse(json);
+            settings.MigrateLegacySettings(doc.RootElement.TryGetProperty(nameof(PhraseSettings), out _));
             return settings;
         }
         catch { return new AppSettings(); }
     }
 
-    private void MigrateLegacySettings()
+    private void MigrateLegacySettings(bool fileHasPhraseSettings)
     {
-        // Legacy single-list settings are converted only when no per-phrase entries survived
-        // deserialization, so existing PhraseSettings are never overwritten.
-        if ((PhraseSettings == null || PhraseSettings.Count == 0) && Phrases is { Length: > 0 })
+        // Legacy single-list settings are converted only when the file held no per-phrase entries
+        // (an old file keeps the built-in defaults here), so saved PhraseSettings are never
+        // overwritten.
+        if ((!fileHasPhraseSettings || PhraseSettings == null || PhraseSettings.Count == 0) && Phrases is { Length: > 0 })
         {
             // Blank legacy phrases are dropped, and old interval or threshold values below 1 are
             // raised to 1; for example an interval of 0 becomes 1 second.

@@ -53,9 +53,8 @@ public sealed class AppSettings
         try
         {
             if (!File.Exists(SettingsPath)) return new AppSettings();
-            var json = File.ReadAllText(SettingsPath);
-            var settings = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
-            using var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(File.ReadAllText(SettingsPath));
+            var settings = doc.RootElement.Deserialize<AppSettings>() ?? new AppSettings();
             settings.MigrateLegacySettings(doc.RootElement.TryGetProperty(nameof(PhraseSettings), out _));
             return settings;
         }

@@ -28,13 +28,14 @@ namespace ERWebWatcher
             // Only one loop may run at once; a second Start while running does nothing.
             if (IsRunning) return;
             _cts = new CancellationTokenSource();
-            _ = Task.Run(() => RunLoop(settings, _cts.Token));
+            var token = _cts.Token;
+            _ = Task.Run(() => RunLoop(settings, token));
         }
 
         public void Stop()
         {
             // Cancels the loop and quits the browser right away; RunLoop's finally block then
-            // cleans up again and finds nothing left to quit.
+            // quits it again, which does nothing.
             _cts?.Cancel();
             _cts = null;
             _pageReady = false;
@@ -51,7 +52,10 @@ namespace ERWebWatcher
             // share one schedule.
             var nextDue = settings.PhraseSettings
                 .Where(p => p.Enabled && !string.IsNullOrWhiteSpace(p.Phrase))
-                .ToDictionary(p => p.Phrase.Trim(), _ => DateTime.MinValue, StringComparer.OrdinalIgnoreCase);
+                .Select(p => p.Phrase.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(p => p, _ => DateTime.MinValue, StringComparer.OrdinalIgnoreCase);
+            IWebDriver? driver = null;
 
             try
             {
@@ -78,7 +82,7 @@ namespace ERWebWatcher
                 chromeService.SuppressInitialDiagnosticInformation = true;
                 chromeService.EnableVerboseLogging = false;
 
-                _driver = new ChromeDriver(chromeService, options);
+                _driver = driver = new ChromeDriver(chromeService, options);
                 _driver.Manage().Timeouts().PageLoad = TimeSpan.FromSeconds(45);
 
                 WriteLog(settings.Headless ? "Chrome started in background mode" : "Chrome started in visible mode");
@@ -149,13 +153,17 @@ namespace ERWebWatcher
             }
             finally
             {
-                // Runs on both cancellation and fatal error, so the browser is shut down and
-                // IsRunning turns false without calling Stop.
-                try { _driver?.Quit(); } catch { }
-                _driver?.Dispose();
-                _driver = null;
-                _cts = null;
-                _pageReady = false;
+                // Runs on both cancellation and fatal error, so this run's browser is shut down.
+                // IsRunning turns false without calling Stop, unless Stop and a new Start came
+                // first: the new run's browser and token source are then left alone.
+                try { driver?.Quit(); } catch { }
+                driver?.Dispose();
+                if (_cts is null || _cts.Token == token)
+                {
+                    _driver = null;
+                    _cts = null;
+                    _pageReady = false;
+                }
             }
         }
 

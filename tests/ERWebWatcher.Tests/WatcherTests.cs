@@ -18,7 +18,7 @@ public class WatcherTests
         return Path.Combine(dir.FullName, "stubs", "portal", page);
     }
 
-    private WatcherService Start(AppSettings settings, int threshold)
+    private WatcherService Start(AppSettings settings, int threshold, params PhraseSetting[] more)
     {
         Db.Initialize();
         Db.ResetAlerts(DateTime.Today);
@@ -30,6 +30,7 @@ public class WatcherTests
             new PhraseSetting { Phrase = "ER Triage Room", IntervalSeconds = 1, AlertThreshold = threshold },
             new PhraseSetting { Phrase = "ER Medical Clinic", IntervalSeconds = 1, AlertThreshold = 100 }
         };
+        settings.PhraseSettings.AddRange(more);
         var watcher = new WatcherService();
         watcher.Log += _log.Enqueue;
         watcher.ScanCompleted += _scans.Add;
@@ -76,12 +77,31 @@ public class WatcherTests
     [Fact]
     public void ReachedThresholdWithEmailDisabledIsOnlyLogged()
     {
-        using var watcher = Start(new AppSettings(), threshold: 1);
+        // The same phrase twice, apart from case and spaces, shares one schedule.
+        using var watcher = Start(new AppSettings(), threshold: 1,
+            new PhraseSetting { Phrase = " er triage room ", IntervalSeconds = 1, AlertThreshold = 1 });
 
-        NextScan();
+        Assert.Equal(6, NextScan()["ER Triage Room"]);
         watcher.Stop();
 
         Assert.Contains(_log, l => l.Contains("Alert reached for ER Triage Room, but email alerts are disabled"));
         Assert.False(Db.AlertExists("ER Triage Room", DateTime.Today, 1));
+    }
+
+    [Fact]
+    public void StopThenStartAtOnceKeepsTheNewRun()
+    {
+        var settings = new AppSettings();
+        using var watcher = Start(settings, threshold: 100);
+        // Restarting inside the first scan leaves the old loop short of its finally block.
+        var restarted = 0;
+        watcher.ScanCompleted += _ =>
+        {
+            if (Interlocked.Exchange(ref restarted, 1) == 0) { watcher.Stop(); watcher.Start(settings); }
+        };
+
+        NextScan();
+        NextScan();
+        Assert.True(watcher.IsRunning);
     }
 }

@@ -112,7 +112,7 @@ ORDER BY TotalOccurrences DESC, si.phrase;";
             cmd.ExecuteNonQuery();
             return true;
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // unique constraint hit
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT) // unique constraint hit
         {
             return false;
         }
